@@ -1,0 +1,6 @@
+namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
+{
+	public class LayerGroupParameters : BaseLayerParameters
+	{
+	}
+}
