@@ -250,7 +250,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 
         public Position AdjustPostionForRotation(Angle rotation, Position originalPosition, Position rotationPoint)
         {
-            Matrix matrix = default(Matrix);
+            Matrix matrix = Matrix.Identity;
             matrix.RotateAt(rotation.Degrees, rotationPoint.X.Value.Micrometers, rotationPoint.Y.Value.Micrometers);
             var target = new System.Windows.Point(originalPosition.X.Value.Micrometers, originalPosition.Y.Value.Micrometers);
             target = matrix.Transform(target);
