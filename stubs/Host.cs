@@ -198,7 +198,7 @@ namespace Rendario.Applications.Perseus.Stub
         private Angle scanRotation;
         private int columns, rows, displayPlaneIndex, pixelFormat, planes, referenceChannelIndex, referencePlaneIndex;
         private int tilePixelWidth, tilePixelHeight, timeFrames;
-        private bool autoHistogramEqualization, planesUnaligned;
+        private bool autoHistogramEqualization, planesUnaligned, isSelected;
         private double horizontalOverlap, verticalOverlap;
         private Length tileHfw, totalHfw;
 
@@ -216,6 +216,7 @@ namespace Rendario.Applications.Perseus.Stub
 
         public override string DisplayName { get => base.DisplayName; set { base.DisplayName = value; OnPropertyChanged(); } }
         public Position Origin { get => origin; set => Set(ref origin, value); }
+        public bool IsSelected { get => isSelected; set => Set(ref isSelected, value); }
         public int Columns { get => columns; set => Set(ref columns, value); }
         public int Rows { get => rows; set => Set(ref rows, value); }
         public bool AutoHistogramEqualization { get => autoHistogramEqualization; set => Set(ref autoHistogramEqualization, value); }
