@@ -73,7 +73,7 @@ namespace ArrayTomo.Example
             tileSets[0].ScanRotation += Deg(15);
             PrintTileSets(tileSets);
 
-            Step("Following mode: Tile Set_2 gets 6 columns (a property change reaches every tile set)");
+            Step("Following mode: Tile Set_2 gets 6 columns (Tile Set_3 follows, Tile Set_1 stays)");
             controller.ChangeMode = ApplyChangesOption.Following;
             tileSets[1].Columns = 6;
             PrintTileSets(tileSets);

@@ -160,14 +160,14 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
         public void CopiesStayInFrameOrderWithinTheirGroup()
         {
             var sampleArray = Helper.CreateNewSampleArrayGroup();
-            var frames = new[] { 0, 500, 1000 }.Select(x => fixture.AddFrame(sampleArray, x, 0, 0)).ToList();
+            var frames = Enumerable.Range(0, 10).Select(i => fixture.AddFrame(sampleArray, 500 * i, 0, 0)).ToList();
             var tileSetArray = Helper.CreateTileArrayGroup(sampleArray);
             var tileSet = fixture.AddTileSet(tileSetArray, frames[0]);
 
-            var third = Helper.CopyTileSetToFrame(tileSetArray, frames[2], tileSet, Pos(1000, 0));
+            var tenth = Helper.CopyTileSetToFrame(tileSetArray, frames[9], tileSet, Pos(4500, 0));
             var second = Helper.CopyTileSetToFrame(tileSetArray, frames[1], tileSet, Pos(500, 0));
 
-            Assert.Equal(new[] { tileSet, second, third }, tileSetArray.Layers);
+            Assert.Equal(new[] { tileSet, second, tenth }, tileSetArray.Layers);
         }
 
         [Fact]
@@ -217,12 +217,14 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
                 : Helper.CopyTileSetToFrame(tileSetArray, frame, tileSetArray.Layers[0] as ITileLayer, frame.Origin)).ToList();
 
             Host.DeleteLayer(frames[1]);
+            var added = fixture.AddFrame(sampleArray, 1500, 0, 30);
+            var copy = Helper.CopyTileSetToFrame(tileSetArray, added, tileSets[0], added.Origin); // while "Tile Set_2_" is renamed
 
             Assert.True(tileSets[1].IsDestroyed);
-            Assert.Equal(new[] { frames[0], frames[2] }, Helper.GetFrameGroup(sampleArray).Layers);
+            Assert.Equal(new[] { frames[0], frames[2], added }, Helper.GetFrameGroup(sampleArray).Layers);
             Assert.Equal(2, fixture.FrameCache.GetParameters(frames[2]).FrameIndex);
             WaitFor(() => frames[2].DisplayName == "Frame 2" && tileSets[2].DisplayName == "Tile Set_2");
-            Assert.Equal(new[] { tileSets[0], tileSets[2] }, tileSetArray.Layers);
+            Assert.Equal(new[] { tileSets[0], tileSets[2], copy }, tileSetArray.Layers);
         }
 
         [Fact]
@@ -265,7 +267,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
         public void AnOpenedProjectsFrameWithAcquiredTilesIsLockedAndCleansUp()
         {
             ILayerGroup tileSetArray = null;
-            IAnnotationLayer frame = null;
+            IAnnotationLayer frame = null, note = null;
             TileLayer tileSet = null;
 
             Host.OpenProject(() =>
@@ -274,6 +276,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
                 var frames = Host.CreateLayerGroup("Frames", sampleArray);
                 tileSetArray = Host.CreateLayerGroup("Tile Set", sampleArray);
                 frame = Host.CreateAnnotationLayer("Frame 1", frames, Pos(0, 0), Deg(0), Um(100), Um(80), fixture.AnnotationManager);
+                note = Host.CreateAnnotationLayer("Note", null, Pos(0, 0), Deg(0), Um(1), Um(1), null);
                 tileSet = (TileLayer)Host.CreateTileLayer(new TileCreationParameters("Tile Set_1", tileSetArray, Pos(0, 0), Um(100), Um(80),
                     Deg(0), new TileLayerManager(true), null));
                 tileSet.HasAcquiredTiles = true;
@@ -287,6 +290,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             });
 
             Assert.Equal(LayerPermission.Custom, frame.Permissions);
+            Assert.False(Helper.IsLayerFromArrayTomo(note));
             Host.DeleteLayer(tileSet);
             Assert.Empty(fixture.FrameCache.GetParameters(frame).Layers);
             WaitFor(() => tileSetArray.IsDestroyed);

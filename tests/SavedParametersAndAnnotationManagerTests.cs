@@ -67,6 +67,9 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
             Assert.Equal(ArrayTomoLayerType.Frame, copy.ArrayTomoLayerType);
             Assert.Equal(2, copy.FrameIndex);
             Assert.Equal(source.Layers, copy.Layers);
+            copy.Layers.Add(new LayerData(Guid.NewGuid(), Guid.NewGuid()));
+            Assert.Single(source.Layers);
+            Assert.Equal(copy.Layers, copy.LayerData);
         }
 
         [Fact]

@@ -1,7 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager;
+using Rendario.Applications.Perseus.Plugin.Interfaces;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Stub;
 using Xunit;
 using static Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests.HostFixture;
@@ -12,13 +16,14 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
     /// sets the debounce to 100 ms.</summary>
     public class TileLayerCollectionControllerTests
     {
+        private readonly ArrayTomoLayerHelper helper;
         private readonly TileLayerCollectionController controller;
         private readonly TileLayer first, second, third;
 
         public TileLayerCollectionControllerTests()
         {
             var fixture = new HostFixture();
-            var helper = fixture.Helper;
+            helper = fixture.Helper;
             var sampleArray = helper.CreateNewSampleArrayGroup();
             var frames = new[] { 0, 90, 0 }.Select((rotation, i) => fixture.AddFrame(sampleArray, 500 * i, 0, rotation)).ToList();
             var tileSetArray = helper.CreateTileArrayGroup(sampleArray);
@@ -51,6 +56,42 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Tests
                 second.TileHfw.Micrometers, second.TotalHfw.Micrometers });
             Assert.Equal(500, second.Origin.X.Value.Micrometers, 6);
             Assert.Equal(0, third.Columns);
+        }
+
+        [Fact]
+        public void APropertyChangeReachesOnlyTheTileSetsTheChangeModePicks()
+        {
+            controller.ChangeMode = ApplyChangesOption.Following;
+
+            second.Columns = 5;
+
+            WaitFor(() => third.Columns == 5);
+            Assert.Equal(0, first.Columns);
+        }
+
+        /// <summary>A host whose copy of the channel and plane parameters fails.</summary>
+        private class FailingCopyService : ITileLayerCreationService
+        {
+            public ITileLayer CreateTileLayer(TileCreationParameters parameters) => throw new NotSupportedException();
+
+            public ITileLayer CreateCopyOfTileLayer(TileCopyParameters parameters, ITileLayer source) => throw new NotSupportedException();
+
+            public void CopyParameters(ITileLayer source, IList<ITileLayer> targets) => throw new InvalidOperationException("copy failed");
+        }
+
+        [Fact]
+        public void ChangesStillReachTheOthersAfterAnApplyFailed()
+        {
+            controller.UpdateLayersToControl(new ITileLayer[0]);
+            new TileLayerCollectionController(helper, new FailingCopyService()) { ChangeMode = ApplyChangesOption.All }
+                .UpdateLayersToControl(new[] { first, second, third });
+
+            first.Columns = 4;
+            WaitFor(() => second.Columns == 4);
+            Thread.Sleep(200); // let the failed apply finish
+            first.Rows = 3;
+
+            WaitFor(() => second.Rows == 3);
         }
 
         [Fact]

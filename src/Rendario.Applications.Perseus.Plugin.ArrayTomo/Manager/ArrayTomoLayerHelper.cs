@@ -54,7 +54,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
                 var allLayers = layersManagerService.GetAllLayers();
                 foreach (ILayer layer in allLayers)
                 {
-                    if (layer is IAnnotationLayer)
+                    if (layer is IAnnotationLayer && IsLayerAFrame(layer))
                     {
                         var frameLayer = layer as IAnnotationLayer;
                         SetupFrameLayer(frameLayer);
@@ -469,9 +469,8 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 
         private int FindTileLayerIndex(ILayer tilelayer)
         {
-            var displayName = tilelayer.DisplayName;
-            char[] characters = displayName.ToCharArray();
-            return int.Parse(characters.LastOrDefault().ToString());
+            var displayName = tilelayer.DisplayName.TrimEnd(trimCharacter);
+            return int.Parse(displayName.Substring(displayName.LastIndexOf('_') + 1));
         }
 
         private void ReorganizeSampleArrayTree(ILayerGroup sampleArrayGroup)
@@ -525,25 +524,28 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 
         private void LayerNameCleanupTimerOnElapsed(object sender, ElapsedEventArgs elapsedEventArgs)
         {
-            try
+            dispatcherService.Invoke(new Action(() =>
             {
-                layerNameCleanupTimer.Stop();
-                foreach (ILayer layer in layersToCleanUp)
+                try
                 {
-                    layer.DisplayName = layer.DisplayName.TrimEnd(new[] {trimCharacter});
-                }
+                    layerNameCleanupTimer.Stop();
+                    foreach (ILayer layer in layersToCleanUp)
+                    {
+                        layer.DisplayName = layer.DisplayName.TrimEnd(new[] {trimCharacter});
+                    }
 
-                layersToCleanUp.Clear();
-            }
-            catch (Exception exception)
-            {
-                Log.WriteException(exception.Message, "InternalError", "ArrayTomoLayerHelper", exception);
-                messageService.ShowError("Error occurred during cleanup of layer names. Message: " + exception.Message, "Error");
-            }
-            finally
-            {
-                layerNameCleanupTimer.Elapsed -= LayerNameCleanupTimerOnElapsed;
-            }
+                    layersToCleanUp.Clear();
+                }
+                catch (Exception exception)
+                {
+                    Log.WriteException(exception.Message, "InternalError", "ArrayTomoLayerHelper", exception);
+                    messageService.ShowError("Error occurred during cleanup of layer names. Message: " + exception.Message, "Error");
+                }
+                finally
+                {
+                    layerNameCleanupTimer.Elapsed -= LayerNameCleanupTimerOnElapsed;
+                }
+            }), new object[0]);
         }
 
         private void ResetCleanupTimer()

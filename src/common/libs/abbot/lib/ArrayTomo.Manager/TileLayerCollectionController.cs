@@ -7,6 +7,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using System.Timers;
+using Rendario.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 {
@@ -254,7 +255,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 				{
 					return;
 				}
-				var otherLayers = tileLayers.Where((item) => !item.Equals(changedLayer)).ToList();
+				var otherLayers = GetListOfLayersToChange(changedLayer).Where((item) => !item.Equals(changedLayer)).ToList();
 
 				//Make sure the sibling tile sets will be updated correctly when the change is applied
 				foreach (ITileLayer otherLayer in tileLayers)
@@ -264,11 +265,18 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 					otherLayer.AcquistionParameterChanged -= AcquistionParameterChanged;
 				}
 
-				//Update all the non-modified layer properties
-				CopyProperties(changedLayer, otherLayers);
+				try
+				{
+					//Update all the non-modified layer properties
+					CopyProperties(changedLayer, otherLayers);
 
-				//Update the channel/plane parameters on the layers
-				layerCreationService.CopyParameters(changedLayer, otherLayers);
+					//Update the channel/plane parameters on the layers
+					layerCreationService.CopyParameters(changedLayer, otherLayers);
+				}
+				catch (Exception ex)
+				{
+					Log.WriteException(ex.Message, "InternalError", "TileLayerCollectionController", ex);
+				}
 
 				//Add back in the handlers
 				foreach (ITileLayer otherLayer in tileLayers)

@@ -62,7 +62,9 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
 			var parameters = iAcquisitionParameters as FrameParameters;
 			if (parameters != null)
 			{
-				Layers = parameters.Layers;   
+				Layers = new ObservableCollection<LayerData>(parameters.Layers);
+				Layers.CollectionChanged += (sender, args) => LayerData = Layers.ToList();
+				LayerData = Layers.ToList();
 				FrameIndex = parameters.FrameIndex;
 			}
 			base.CopyFrom(iAcquisitionParameters);
