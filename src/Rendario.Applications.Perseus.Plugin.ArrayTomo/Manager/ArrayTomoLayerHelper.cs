@@ -236,7 +236,7 @@ namespace Rendario.Applications.Perseus.Plugin.ArrayTomo.Manager
                     var frameLayer = layer as IAnnotationLayer;
                     if (frameLayer != null)
                     {
-                        frames.Add(layer as IAnnotationLayer);
+                        frames.Add(frameLayer);
                     }
                     else
                     {
